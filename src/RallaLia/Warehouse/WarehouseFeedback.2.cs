@@ -1,0 +1,8 @@
+namespace RallaLia.Warehouse;
+
+public enum WarehouseFeedbackKind
+{
+    None,
+    Saved,
+    Rejected
+}
