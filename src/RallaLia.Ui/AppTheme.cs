@@ -151,7 +151,7 @@ public static class AppTheme
 
     private static Setter Setter(AvaloniaProperty property, object value) => new(property, value);
 
-    private static Style With(Style style, Setter[] setters)
+    private static Style With(Style style, params Setter[] setters)
     {
         foreach (var s in setters) style.Setters.Add(s);
         return style;

@@ -460,7 +460,7 @@ public sealed class MainWindow : Window
             SettingsStore.Save(_settings);
         }
 
-        _timer.Interval = TimeSpan.FromSeconds(_settings.IntervalSeconds);
+        _timer.Interval = TimeSpan.FromSeconds((double)_settings.IntervalSeconds);
         ApplyPresenceGrace();
         UpdatePartyRegionControls();
         SetStatus("Zapisano ustawienia → " + SettingsStore.SettingsPath);
@@ -729,7 +729,7 @@ public sealed class MainWindow : Window
         _lastCheckpointUtc = DateTime.UtcNow;
         _timeTracker.EnsureRoster(_roster.Nicks);
         RefreshCpList();
-        _timer.Interval = TimeSpan.FromSeconds(_settings.IntervalSeconds);
+        _timer.Interval = TimeSpan.FromSeconds((double)_settings.IntervalSeconds);
         _timer.Start();
         SetStatus("Scanning… · " + _sessionName);
         await ScanOnceAsync();

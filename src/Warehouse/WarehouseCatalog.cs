@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using RallaLia.Validation;
 
 namespace RallaLia.Warehouse;
 

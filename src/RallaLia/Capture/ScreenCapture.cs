@@ -81,35 +81,52 @@ public static class ScreenCapture
 
         if (OperatingSystem.IsMacOS())
         {
-            return CaptureWithMacScreencapture(region);
+            return CaptureWithProgram("/usr/sbin/screencapture", path => new[]
+            {
+                "-x", "-t", "png", $"-R{region.X},{region.Y},{region.Width},{region.Height}", path
+            }, region,
+                "Nadaj aplikacji uprawnienie: Ustawienia systemowe → " +
+                "Prywatność i ochrona → Nagrywanie ekranu.");
         }
 
-        throw new PlatformNotSupportedException("Zrzut ekranu działa tylko na Windows i macOS.");
+        if (OperatingSystem.IsLinux())
+        {
+            // Pulpit X11: zrzut okna głównego przez import z ImageMagick.
+            return CaptureWithProgram("import", path => new[]
+            {
+                "-window", "root", "-crop", $"{region.Width}x{region.Height}+{region.X}+{region.Y}", path
+            }, region, "Zainstaluj imagemagick i uruchom aplikację na ekranie X11.");
+        }
+
+        throw new PlatformNotSupportedException("Zrzut ekranu działa tylko na Windows, macOS i Linux (X11).");
     }
 
-    private static SKBitmap CaptureWithMacScreencapture(Rectangle region)
+    /// <summary>Uruchamia program zrzutu ekranu do tymczasowego PNG i wczytuje wynik.</summary>
+    private static SKBitmap CaptureWithProgram(string program, Func<string, string[]> arguments, Rectangle region, string hint)
     {
+        var name = Path.GetFileName(program);
         var path = Path.Combine(Path.GetTempPath(), $"cpdm_{Guid.NewGuid():N}.png");
         try
         {
-            var psi = new ProcessStartInfo("/usr/sbin/screencapture", new[]
-            {
-                "-x", "-t", "png", $"-R{region.X},{region.Y},{region.Width},{region.Height}", path
-            })
+            var psi = new ProcessStartInfo(program, arguments(path))
             {
                 UseShellExecute = false,
                 RedirectStandardError = true,
             };
-            using var process = Process.Start(psi)
-                ?? throw new InvalidOperationException("Nie udało się uruchomić screencapture.");
+            Process? started;
+            try { started = Process.Start(psi); }
+            catch (System.ComponentModel.Win32Exception ex)
+            {
+                throw new InvalidOperationException($"Nie udało się uruchomić {name} ({ex.Message}). {hint}", ex);
+            }
+            using var process = started
+                ?? throw new InvalidOperationException($"Nie udało się uruchomić {name}.");
             var err = process.StandardError.ReadToEnd();
             process.WaitForExit();
             if (process.ExitCode != 0 || !File.Exists(path))
             {
                 throw new InvalidOperationException(
-                    "screencapture nie zrobił zrzutu (" + err.Trim() + "). " +
-                    "Nadaj aplikacji uprawnienie: Ustawienia systemowe → " +
-                    "Prywatność i ochrona → Nagrywanie ekranu.");
+                    name + " nie zrobił zrzutu (" + err.Trim() + "). " + hint);
             }
 
             return ImageOps.ResizeTo(ImageOps.Load(path), region.Width, region.Height);

@@ -252,7 +252,7 @@ public sealed class WarehouseView : UserControl
         _feedback.Reset();
         _running = true;
         SetStartButton("Stop", true);
-        _timer.Interval = TimeSpan.FromSeconds(_settings.IntervalSeconds);
+        _timer.Interval = TimeSpan.FromSeconds((double)_settings.IntervalSeconds);
         _timer.Start();
         UpdateButtons();
         await ScanScreenAsync();
