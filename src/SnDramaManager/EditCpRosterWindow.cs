@@ -23,6 +23,7 @@ public sealed class EditCpRosterWindow : Window
             Text = string.Join("\n", nicks),
             AcceptsReturn = true,
             TextWrapping = TextWrapping.NoWrap,
+            VerticalContentAlignment = VerticalAlignment.Top,
             Height = 320,
         };
         var save = new Button { Content = "Zapisz", MinWidth = 110, Classes = { "primary" } };

@@ -84,7 +84,9 @@ public class KuzniaTests(KuzniaServer server) : IClassFixture<KuzniaServer>
     [Fact]
     public async Task Inventory_UpdateKeepsUnsentItemsAndReplaceDropsThem()
     {
-        var character = (await Kuznia.GetCharactersAsync(server.Url, server.Token))[^1];
+        var characters = await Kuznia.GetCharactersAsync(server.Url, server.Token);
+        Assert.Equal(["Ralla", "RallaBank"], characters);
+        var character = characters[^1];
         await Kuznia.ReplaceInventoryAsync(server.Url, server.Token, character, [new("Adena", "", 10), new("Iron Ore", "", 3)]);
         await Kuznia.UpdateInventoryAsync(server.Url, server.Token, character, [new("Adena", "", 99), new("Forgotten Blade", "+3", 1)]);
         Assert.Equal(3, await Kuznia.CountInventoryAsync(server.Url, server.Token));
