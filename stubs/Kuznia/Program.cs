@@ -43,12 +43,13 @@ IResult Store(InventoryRequest request, bool replace)
 {
     if (request.Character is { } character ? !seed.Characters.Contains(character) : seed.Characters.Count > 0)
         return Results.BadRequest($"Nieznana postać: {request.Character ?? "(brak)"}.");
+    var key = request.Character ?? "";
     lock (gate)
     {
-        var held = inventory.TryGetValue(request.Character ?? "", out var list) && !replace ? list : [];
+        var held = inventory.TryGetValue(key, out var list) && !replace ? list : [];
         held.RemoveAll(item => request.Items.Any(sent => sent.Name == item.Name && sent.Variant == item.Variant));
         held.AddRange(request.Items);
-        inventory[request.Character ?? ""] = held;
+        inventory[key] = held;
         return Results.Ok(new { count = held.Count });
     }
 }

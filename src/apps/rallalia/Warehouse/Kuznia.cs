@@ -27,25 +27,25 @@ public static class Kuznia
     public static string InventoryUrl(string url) => new Uri(url.Trim().TrimEnd('/')).ToString();
 
     public static async Task<IReadOnlyList<string>> GetMembersAsync(string url, string token) =>
-        await SendAsync<List<string>>(HttpMethod.Get, url, token, "members");
+        await GetAsync<List<string>>(url, token, "members");
 
     public static async Task<IReadOnlyList<string>> GetCharactersAsync(string url, string token) =>
-        await SendAsync<List<string>>(HttpMethod.Get, url, token, "characters");
+        await GetAsync<List<string>>(url, token, "characters");
 
     public static async Task<int> CountInventoryAsync(string url, string token) =>
-        (await SendAsync<List<KuzniaItem>>(HttpMethod.Get, url, token, "inventory")).Count;
+        (await GetAsync<List<KuzniaItem>>(url, token, "inventory")).Count;
 
     /// <summary>Ustawia ilości wysłanych przedmiotów postaci; reszta jej magazynu zostaje.</summary>
     public static Task UpdateInventoryAsync(string url, string token, string? character, IReadOnlyList<KuzniaItem> items) =>
-        SendAsync<JsonElement?>(HttpMethod.Patch, url, token, "inventory", new { character, items });
+        SendAsync(HttpMethod.Patch, url, token, "inventory", new { character, items });
 
     /// <summary>Magazyn postaci staje się dokładnie listą wysłanych przedmiotów.</summary>
     public static Task ReplaceInventoryAsync(string url, string token, string? character, IReadOnlyList<KuzniaItem> items) =>
-        SendAsync<JsonElement?>(HttpMethod.Put, url, token, "inventory", new { character, items });
+        SendAsync(HttpMethod.Put, url, token, "inventory", new { character, items });
 
     /// <summary>Raport sesji CP (POST /api/members/time); ten sam sessionId zastępuje poprzedni.</summary>
     public static Task PostSessionAsync(string url, string token, PartySessionReport report) =>
-        SendAsync<JsonElement?>(HttpMethod.Post, url, token, "members/time", report);
+        SendAsync(HttpMethod.Post, url, token, "members/time", report);
 
     public static IReadOnlyList<KuzniaMapItem> LoadMap() =>
         JsonSerializer.Deserialize<List<KuzniaMapItem>>(File.ReadAllText(MapPath), WarehouseCatalog.JsonOptions)
@@ -80,7 +80,11 @@ public static class Kuznia
         return payload;
     }
 
-    private static async Task<T> SendAsync<T>(HttpMethod method, string url, string token, string endpoint, object? body = null)
+    private static async Task<T> GetAsync<T>(string url, string token, string endpoint) =>
+        JsonSerializer.Deserialize<T>(await SendAsync(HttpMethod.Get, url, token, endpoint), WarehouseCatalog.JsonOptions)!;
+
+    /// <summary>Wysyła żądanie i zwraca treść odpowiedzi; status błędu kończy się wyjątkiem z czytelnym opisem.</summary>
+    private static async Task<string> SendAsync(HttpMethod method, string url, string token, string endpoint, object? body = null)
     {
         using var request = new HttpRequestMessage(method, new Uri(new Uri(InventoryUrl(url)), endpoint));
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
@@ -92,6 +96,6 @@ public static class Kuznia
             throw new HttpRequestException(
                 $"Kuźnia odpowiedziała {(int)response.StatusCode} ({response.ReasonPhrase}){(string.IsNullOrWhiteSpace(text) ? "" : ": " + text.Trim())}",
                 null, response.StatusCode);
-        return text.Length == 0 ? default! : JsonSerializer.Deserialize<T>(text, WarehouseCatalog.JsonOptions)!;
+        return text;
     }
 }
