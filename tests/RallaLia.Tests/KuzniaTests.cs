@@ -60,6 +60,8 @@ public class KuzniaTests(KuzniaServer server) : IClassFixture<KuzniaServer>
         Assert.Equal(["Ralla", "Lia", "Drama", "Kowal"], await Kuznia.GetMembersAsync(server.Url, server.Token));
         var refused = await Assert.ThrowsAsync<HttpRequestException>(() => Kuznia.GetMembersAsync(server.Url, "kz_wrong"));
         Assert.Contains("401", refused.Message);
+        // An endpoint typed without http:// is refused as a bad URL, which the windows report instead of crashing.
+        await Assert.ThrowsAsync<UriFormatException>(() => Kuznia.GetMembersAsync(server.Url.Replace("http://127.0.0.1", "localhost"), server.Token));
     }
 
     [Fact]

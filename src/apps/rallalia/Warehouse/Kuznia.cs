@@ -24,7 +24,10 @@ public static class Kuznia
 
     public static string MapPath => Path.Combine(WarehouseCatalog.SeedDirectory, "kuznia_c1.json");
 
-    public static string InventoryUrl(string url) => new Uri(url.Trim().TrimEnd('/')).ToString();
+    public static string InventoryUrl(string url) =>
+        new Uri(url.Trim().TrimEnd('/')) is { Scheme: "http" or "https" } uri
+            ? uri.ToString()
+            : throw new UriFormatException("Endpoint Kuźni musi zaczynać się od http:// lub https://.");
 
     public static async Task<IReadOnlyList<string>> GetMembersAsync(string url, string token) =>
         await GetAsync<List<string>>(url, token, "members");

@@ -41,7 +41,7 @@ public sealed class KuzniaSettingsWindow : Window
                 result.Foreground = AppTheme.Success;
                 result.Text = $"Połączenie działa · w Kuźni jest {count} przedmiotów.";
             }
-            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or InvalidOperationException or UriFormatException)
+            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or InvalidOperationException or UriFormatException or JsonException)
             {
                 result.Foreground = AppTheme.Danger;
                 result.Text = exception.Message;
