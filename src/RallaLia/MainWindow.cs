@@ -20,19 +20,19 @@ namespace RallaLia;
 public sealed class MainWindow : Window
 {
     private readonly Button _startStopButton = AppTheme.IconButton(
-        "Start", "M7,4 L19,12 L7,20 Z", "primary");
+        "Start", AppTheme.Icons.Play, "primary");
     private readonly Button _selectPartyRegionButton = AppTheme.IconButton(
         "Wybierz obszar…",
-        "M4,9 V4 H9 M15,4 H20 V9 M20,15 V20 H15 M9,20 H4 V15");
+        AppTheme.Icons.Region);
     private readonly TextBlock _partyRegionLabel = new() { Classes = { "muted" }, Margin = new Thickness(16, 0, 0, 0) };
     private readonly Button _editCpButton = MakeButton("Edytuj party CP");
     private readonly Button _refreshCpButton = AppTheme.IconButton(
-        "Pobierz z Kuźni", "M20,11 A8,8 0 1 0 18,17 M20,4 V11 H13");
+        "Pobierz z Kuźni", AppTheme.Icons.Refresh);
     private readonly Button _saveCpButton = MakeButton("Zapisz wybranych do CP");
     private readonly Button _exportCsvButton = MakeButton("Eksportuj CSV…");
     private readonly Button _sendTimeButton = AppTheme.IconButton(
         "Wyślij czas do Kuźni",
-        "M10,14 a4,4 0 0 0 5.7,0 l3,-3 a4,4 0 0 0 -5.7,-5.7 l-1,1 M14,10 a4,4 0 0 0 -5.7,0 l-3,3 a4,4 0 0 0 5.7,5.7 l1,-1");
+        AppTheme.Icons.Link);
     private readonly PartyOutbox _outbox = PartyOutbox.Load(PartyOutbox.DefaultPath);
     private Guid _sessionId;
     private string _sessionName = "";
@@ -40,7 +40,7 @@ public sealed class MainWindow : Window
     private bool _closeReady;
     private readonly Button _settingsButton = AppTheme.IconButton(
         "Ustawienia…",
-        "M9,12 a3,3 0 1 0 6,0 a3,3 0 1 0 -6,0 M5,12 a7,7 0 1 0 14,0 a7,7 0 1 0 -14,0 M12,2 V5 M12,19 V22 M2,12 H5 M19,12 H22 M4.9,4.9 L7,7 M17,17 L19.1,19.1 M4.9,19.1 L7,17 M17,7 L19.1,4.9");
+        AppTheme.Icons.Gear);
     private readonly ListBox _nicksList = new();
     private readonly TextBlock _cpHeaderLabel = new() { Text = "Party CP (czasy)", Classes = { "muted" }, VerticalAlignment = VerticalAlignment.Center };
     private readonly ListBox _cpList = new();
@@ -48,8 +48,8 @@ public sealed class MainWindow : Window
     private readonly Image _preview = new() { Stretch = Stretch.Uniform };
 
     private readonly ContentControl _page = new();
-    private readonly Button _navParty = NavButton("Party", "M12.5,8 a3.5,3.5 0 1 0 -7,0 a3.5,3.5 0 1 0 7,0 M2.5,20 a6.5,6.5 0 0 1 13,0 M16,4.6 a3.5,3.5 0 0 1 0,6.8 M18,14 a6,6 0 0 1 3.5,6");
-    private readonly Button _navWarehouse = NavButton("Magazyn", "M3,7.5 L12,3 L21,7.5 L21,16.5 L12,21 L3,16.5 Z M3,7.5 L12,12 L21,7.5 M12,12 L12,21");
+    private readonly Button _navParty = NavButton("Party", AppTheme.Icons.Party);
+    private readonly Button _navWarehouse = NavButton("Magazyn", AppTheme.Icons.Warehouse);
     private Control _partyPage = null!;
     private int _pageIndex = -1;
     private readonly DispatcherTimer _timer = new();
@@ -226,7 +226,7 @@ public sealed class MainWindow : Window
         _partyPage = new DockPanel { Children = { footer, partyPage } };
 
         var kuzniaButton = NavButton("Kuźnia C1",
-            "M10,14 a4,4 0 0 0 5.7,0 l3,-3 a4,4 0 0 0 -5.7,-5.7 l-1,1 M14,10 a4,4 0 0 0 -5.7,0 l-3,3 a4,4 0 0 0 5.7,5.7 l1,-1");
+            AppTheme.Icons.Link);
         kuzniaButton.Click += (_, _) => OpenKuzniaSettings();
         ToolTip.SetTip(kuzniaButton, "Endpoint i token API Kuźni C1");
 
@@ -721,7 +721,7 @@ public sealed class MainWindow : Window
 
         _sessionName = string.IsNullOrWhiteSpace(name) ? defaultName : name.Trim();
         _scanning = true;
-        _startStopButton.Content = AppTheme.Label("Stop", "M6,6 H18 V18 H6 Z");
+        _startStopButton.Content = AppTheme.Label("Stop", AppTheme.Icons.Stop);
         _startStopButton.Classes.Set("primary", false);
         _startStopButton.Classes.Set("danger", true);
         _timeTracker.Start(DateTime.UtcNow);
@@ -739,7 +739,7 @@ public sealed class MainWindow : Window
     {
         _timer.Stop();
         _scanning = false;
-        _startStopButton.Content = AppTheme.Label("Start", "M7,4 L19,12 L7,20 Z");
+        _startStopButton.Content = AppTheme.Label("Start", AppTheme.Icons.Play);
         _startStopButton.Classes.Set("danger", false);
         _startStopButton.Classes.Set("primary", true);
         UpdatePartyRegionControls();

@@ -34,12 +34,12 @@ public sealed class WarehouseView : UserControl
     private readonly WarehouseFeedback _feedback = new();
     private IReadOnlyList<MonitorInfo> _monitors = Array.Empty<MonitorInfo>();
     private readonly TextBlock _region = new() { Classes = { "muted" }, Margin = new Thickness(16, 0, 0, 0) };
-    private readonly Button _start = AppTheme.IconButton("Start", "M7,4 L19,12 L7,20 Z", "primary");
-    private readonly Button _select = AppTheme.IconButton("Wybierz obszar…", "M4,9 V4 H9 M15,4 H20 V9 M20,15 V20 H15 M9,20 H4 V15");
-    private readonly Button _settingsButton = AppTheme.IconButton("Ustawienia…", "M9,12 a3,3 0 1 0 6,0 a3,3 0 1 0 -6,0 M5,12 a7,7 0 1 0 14,0 a7,7 0 1 0 -14,0 M12,2 V5 M12,19 V22 M2,12 H5 M19,12 H22 M4.9,4.9 L7,7 M17,17 L19.1,19.1 M4.9,19.1 L7,17 M17,7 L19.1,4.9");
+    private readonly Button _start = AppTheme.IconButton("Start", AppTheme.Icons.Play, "primary");
+    private readonly Button _select = AppTheme.IconButton("Wybierz obszar…", AppTheme.Icons.Region);
+    private readonly Button _settingsButton = AppTheme.IconButton("Ustawienia…", AppTheme.Icons.Gear);
     private readonly Button _catalogButton = new() { Content = "Katalog / aliasy…" };
     private readonly Button _export = new() { Content = "Eksportuj CSV…" };
-    private readonly Button _kuznia = AppTheme.IconButton("Wyślij do Kuźni…", "M12,15 V3 M7,8 L12,3 L17,8 M4,15 V20 H20 V15");
+    private readonly Button _kuznia = AppTheme.IconButton("Wyślij do Kuźni…", AppTheme.Icons.Upload);
     private readonly TextBlock _countStat = new() { Classes = { "stat" } };
     private readonly TextBlock _adenaStat = new() { Classes = { "stat" } };
     private readonly ListBox _items = new();
@@ -87,7 +87,7 @@ public sealed class WarehouseView : UserControl
         correct.Click += async (_, _) => await CorrectSelected();
         dismiss.Click += (_, _) => { if (_reviews.SelectedItem is not null) _reviews.Items.Remove(_reviews.SelectedItem); };
 
-        var clear = AppTheme.IconButton("Wyczyść", "M7,21 L2.7,16.7 C1.7,15.7 1.7,14.2 2.7,13.3 L12.3,3.7 C13.3,2.7 14.8,2.7 15.7,3.7 L21.3,9.3 C22.3,10.3 22.3,11.8 21.3,12.7 L13,21 M22,21 H7 M5,11 L14,20", "danger");
+        var clear = AppTheme.IconButton("Wyczyść", AppTheme.Icons.Eraser, "danger");
         clear.Click += async (_, _) =>
         {
             if (!_storageReady) return;
@@ -181,7 +181,7 @@ public sealed class WarehouseView : UserControl
 
     private void SetStartButton(string text, bool running)
     {
-        _start.Content = AppTheme.Label(text, running ? "M6,6 H18 V18 H6 Z" : "M7,4 L19,12 L7,20 Z");
+        _start.Content = AppTheme.Label(text, running ? AppTheme.Icons.Stop : AppTheme.Icons.Play);
         _start.Classes.Set("primary", !running);
         _start.Classes.Set("danger", running);
     }
