@@ -55,7 +55,7 @@ public static class NickMatcher
     }
 
     /// <summary>
-    /// OCR 닉네임 오타 허용 범위(문자 수에 비례, 최소 2).
+    /// Dopuszczalna liczba literówek OCR w nicku (proporcjonalna do długości, minimum 2).
     /// </summary>
     public static int MaxAllowedDistance(int length) =>
         Math.Max(2, (int)Math.Ceiling(length * 0.2));

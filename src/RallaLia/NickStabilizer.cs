@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace RallaLia;
 
 /// <summary>
-/// 같은 닉네임 슬롯이 연속 프레임에서 읽힌 경우에만 확정합니다.
+/// Zatwierdza nick slotu dopiero wtedy, gdy ten sam odczyt powtórzy się w kolejnych klatkach.
 /// </summary>
 public sealed class NickStabilizer
 {

@@ -61,7 +61,7 @@ public sealed class PartyRoster
         }
         catch
         {
-            // 손상 시 빈 명단.
+            // Uszkodzony plik: pusty roster.
         }
 
         return roster;
