@@ -5,19 +5,19 @@ using RallaLia.Imaging;
 namespace RallaLia.Party;
 
 /// <summary>
-/// 截图中定位飞机世界玩家列表：HP（橙/红）+ MP（蓝）两根色条配对后，
-/// 同一列向上即为昵称区，按亮色文字实际边界裁切，排除职业/军衔图标。
-/// 坐标始终使用位图自身像素，绝不使用窗口坐标。
+/// Znajduje na zrzucie sloty panelu party: po sparowaniu pasków HP (pomarańczowy/czerwony) i MP (niebieski)
+/// obszar nicku leży nad nimi w tej samej kolumnie; wycina się go po faktycznych granicach jasnego tekstu,
+/// bez ikon klasy/rangi. Współrzędne zawsze w pikselach bitmapy, nigdy w układzie okna.
 /// </summary>
 public static class PartySlotDetector
 {
     private const int MinBarWidth = 80;
     private const int NameSearchAbove = 40;
-    // 昵称左边缘必须落在职业/军衔图标之后：早期用固定 20px 会把小图标切进去并干扰 OCR
+    // Lewa krawędź nicku musi wypaść za ikoną klasy/rangi: stałe 20 px wcinało małe ikony i psuło OCR.
     private const int MinIconSkipPixels = 20;
     private const int MaxIconSkipPixels = 72;
-    // 昵称区横向上限：收窄到含 MP 条右端 30px 就够覆盖长昵称，
-    // 再往右就会把 HP/MP 末梢数字（满血 629456 等）划进去
+    // Górna granica szerokości obszaru nicku: do prawego końca paska MP (z zapasem 30 px) mieści długie nicki,
+    // dalej w prawo wpadałyby liczby z końca pasków HP/MP (np. 629456 przy pełnym HP).
     private const int NameMaxWidth = 220;
     private const int NameMinWidth = 28;
     private const int NameRightMargin = 28;
@@ -43,7 +43,7 @@ public static class PartySlotDetector
         var slots = new List<PartySlot>();
         foreach (var cluster in clusters)
         {
-            // 先用像素法定位昵称；失败则按色条关系兜底截取
+            // Najpierw nick z pikseli; gdy się nie uda, zapasowy wycinek względem pasków.
             var located = LocateNameBounds(buffer, cluster);
             bool canReadName = located.HasValue;
             var nameBounds = located ?? FallbackNameBounds(buffer, cluster);
@@ -112,9 +112,9 @@ public static class PartySlotDetector
         => SKRect.Create(rect.X, rect.Y, rect.Width, rect.Height);
 
     /// <summary>
-    /// 自己：仍保留像素自动找字（带一点额外上下文）；
-    /// 他人：昵称带是「MP 条正上方、向上不超过约 40px」的亮字区，避免把远处的大块色层并入，
-    /// 出现一条横贯多格的超长昵称窗。
+    /// Własny slot: nick szukany w pikselach (z nieco większym kontekstem);
+    /// pozostali: pas nicku to jasny tekst tuż nad paskiem MP, nie wyżej niż ok. 40 px, żeby nie wciągnąć
+    /// odległych dużych plam koloru i nie dostać bardzo długiego okna nicku przez kilka slotów.
     /// </summary>
     private static Rectangle? LocateNameBounds(PixelBuffer buffer, SlotCluster slot)
     {
@@ -130,7 +130,7 @@ public static class PartySlotDetector
         if (nameRight <= nameLeft + 14)
             return null;
 
-        var nameRunStart = new List<(int Row, int MinX, int MaxX, int Hits)>();
+        var brightRows = new List<(int Row, int MinX, int MaxX, int Hits)>();
         for (var y = nameScanTop; y <= nameTopY; y++)
         {
             var hits = 0;
@@ -153,26 +153,26 @@ public static class PartySlotDetector
             }
 
             if (hits >= MinBrightPixelsInRow)
-                nameRunStart.Add((y, minX, maxX, hits));
+                brightRows.Add((y, minX, maxX, hits));
         }
 
-        if (nameRunStart.Count == 0)
+        if (brightRows.Count == 0)
             return null;
 
-        var (runTop, runBottom) = TakeNameBand(nameRunStart, slot.TopBarY);
+        var (runTop, runBottom) = TakeNameBand(brightRows, slot.TopBarY);
 
-        // “他人”昵称应当贴近扫描区：如果这条亮排仍远离 MP 条(典型是天空/空白列里零碎散落的像素簇)，判定错位
+        // Nick innego gracza leży tuż nad paskiem: jasny pas daleko od paska MP (zwykle rozproszone piksele tła) to błędne trafienie.
         if (!slot.IsSelf)
         {
             var bandHeight = runBottom - runTop + 1;
             if (bandHeight > 16 || (nameScanTop > 0 && runTop <= nameScanTop + 1))
                 return null;
         }
-        var bandRows = nameRunStart.Where(r => r.Row >= runTop && r.Row <= runBottom).ToList();
+        var bandRows = brightRows.Where(r => r.Row >= runTop && r.Row <= runBottom).ToList();
 
         var (nameStartX, nameEndX) = ResolveNameX(buffer, runTop, runBottom, nameLeft, nameRight, searchWidth);
 
-        // 列法失败时退回按行边界的分位数估计
+        // Gdy metoda kolumn zawiedzie: oszacowanie z percentyli granic wierszy.
         if (nameEndX <= nameStartX)
         {
             nameStartX = PercentileX(bandRows.Select(r => r.MinX), 0.15);
@@ -181,27 +181,25 @@ public static class PartySlotDetector
 
         var nameExpandTop = Math.Max(0, runTop - 1);
         var nameExpandBottom = Math.Min(buffer.Height, Math.Max(runBottom + 2, nameExpandTop + 12));
-        // 严禁向下越过 MP 条上方（否则会把色条吞进昵称区）
+        // Nigdy poniżej górnej krawędzi pasków (inaczej pasek wpadnie do obszaru nicku).
         nameExpandBottom = Math.Min(nameExpandBottom, Math.Max(nameExpandTop + 1, slot.TopBarY - 2));
         if (nameExpandBottom - nameExpandTop > MaxNameBandHeight)
             nameExpandTop = nameExpandBottom - MaxNameBandHeight;
 
         var expandLeft = Math.Max(0, nameStartX - 2);
         var expandRight = Math.Min(buffer.Width, nameEndX + 3);
-        // 宽上限也不能突破：截图前就设上限，避免后续 OCR 对超长图整图做
+        // Górnej granicy szerokości też nie przekraczać: ograniczenie już przed wycięciem, żeby OCR nie dostał bardzo długiego obrazu.
         if (expandRight - expandLeft > searchWidth)
             expandRight = expandLeft + searchWidth;
 
-        // 宽度过窄的白条是噪点（不足 10px 根本不是昵称），不返回，让调用者走 fallback
+        // Zbyt wąski jasny pas to szum (poniżej 10 px to nie nick): null, wywołujący użyje obszaru zapasowego.
         if (expandRight - expandLeft < MinNameRunWidth || nameExpandBottom - nameExpandTop < 8)
             return null;
 
-        var nameChosen = Rectangle.FromLTRB(expandLeft, nameExpandTop, expandRight, nameExpandBottom);
-
-        return nameChosen;
+        return Rectangle.FromLTRB(expandLeft, nameExpandTop, expandRight, nameExpandBottom);
     }
 
-    /// <summary>计算不到昵称时的兜底区：跳过左侧图标，取色条正上方一段。</summary>
+    /// <summary>Obszar zapasowy, gdy nicku nie udało się znaleźć: za ikoną po lewej, pas tuż nad paskami.</summary>
     private static Rectangle FallbackNameBounds(PixelBuffer buffer, SlotCluster slot)
     {
         var left = Math.Clamp(slot.BarLeft + MinIconSkipPixels, 0, buffer.Width - 1);
@@ -272,11 +270,11 @@ public static class PartySlotDetector
         var min = Math.Min(r, Math.Min(g, b));
         if (max < 90 || min > 200)
             return false;
-        if (b >= 120 && b > r + NameSearchAbove && b >= g + MinNameRunWidth)
+        if (b >= 120 && b > r + 40 && b >= g + 10)
             return true;
-        if (r >= 160 && g >= 110 && g <= 210 && b <= 85 && r + MinNameRunWidth >= g)
+        if (r >= 160 && g >= 110 && g <= 210 && b <= 85 && r + 10 >= g)
             return true;
-        if (g >= 120 && g > r + NameSearchAbove && g > b + NameSearchAbove)
+        if (g >= 120 && g > r + 40 && g > b + 40)
             return true;
         return false;
     }
@@ -289,7 +287,7 @@ public static class PartySlotDetector
     }
 
     /// <summary>
-    /// 在候选亮排内按列统计亮字像素，估计昵称主体的 X 范围。
+    /// Zlicza jasne piksele tekstu w kolumnach wybranego pasa i szacuje zakres X samego nicku.
     /// </summary>
     private static (int Start, int End) ResolveNameX(
         PixelBuffer buffer,
@@ -316,7 +314,7 @@ public static class PartySlotDetector
             }
         }
 
-        // 提取亮度列 run
+        // Ciągi jasnych kolumn
         var runs = new List<(int Start, int End)>();
         int? runStart = null;
         for (var i = 0; i < colCounts.Length; i++)
@@ -340,7 +338,7 @@ public static class PartySlotDetector
         if (runs.Count == 0)
             return (0, -1);
 
-        // 合并微小间隙
+        // Scalenie drobnych przerw
         var merged = new List<(int Start, int End)>();
         foreach (var run in runs)
         {
@@ -350,9 +348,9 @@ public static class PartySlotDetector
                 merged.Add(run);
         }
 
-        // 选昵称主体：从左向右找首个足够实的亮字 run；
-        // 若其右侧 ≤24px 内还有至少两倍宽（且不少于 28px）的实 run，则改取后者。
-        // 不能再按「最长的 run」取(会把 MP 条/数字数连成一片)。
+        // Wybór nicku: pierwszy od lewej dość gęsty ciąg jasnych kolumn; jeśli do 24 px na prawo od niego
+        // jest gęsty ciąg co najmniej dwa razy szerszy (i nie węższy niż 28 px), wybierany jest ten drugi.
+        // Nie „najdłuższy ciąg” (zlałby pasek MP i liczby w jedno).
         var bestIndex = -1;
 
         var substantial = new List<int>();
@@ -400,7 +398,7 @@ public static class PartySlotDetector
         var nameStart = merged[bestIndex].Start;
         var nameEnd = merged[bestIndex].End;
 
-        // 向左：相邻且够宽的亮排一起算(吸收军衔+昵称的被抗锯齿断开片段)
+        // W lewo: sąsiednie ciągi dołączane (fragmenty rangi i nicku rozcięte przez antyaliasing).
         for (var j = bestIndex - 1; j >= 0; j--)
         {
             if (nameStart - merged[j].End > NameRunAbsorbGap)
@@ -411,7 +409,7 @@ public static class PartySlotDetector
             nameStart = newStart;
         }
 
-        // 向右：相邻的 run 一起算，最长不超过 maxNameWidth，避免把 HP/MP 末尾数字砸进来
+        // W prawo: sąsiednie ciągi dołączane najwyżej do maxNameWidth, żeby nie wciągnąć liczb z końca pasków HP/MP.
         for (var j = bestIndex + 1; j < merged.Count; j++)
         {
             if (merged[j].Start - nameEnd > NameRunAbsorbGap)
@@ -419,7 +417,7 @@ public static class PartySlotDetector
             var newEnd = merged[j].End;
             if (newEnd - nameStart + 1 > maxNameWidth)
                 break;
-            // 不够实的短段在总宽超过 56px 后不再并入
+            // Rzadkie krótkie ciągi nie są dołączane, gdy łączna szerokość przekracza 56 px.
             if (!IsSubstantialRun(merged[j], colCounts) && newEnd - nameStart + 1 > 56)
                 break;
             nameEnd = newEnd;
@@ -469,7 +467,7 @@ public static class PartySlotDetector
             current.Add(row);
         }
 
-        // 昵称带必须在 topBarY 上方至少 ~8px（亮排会贴近 MP 条顶边但不会跨过）。
+        // Pas nicku kończy się co najmniej ~8 px nad topBarY (jasne wiersze dochodzą do górnej krawędzi paska, ale jej nie przekraczają).
         var aboveBar = rowGroups.Where(g => g[^1].Row <= topBarY - 8).ToList();
         if (aboveBar.Count == 0)
             aboveBar = rowGroups;
@@ -480,9 +478,8 @@ public static class PartySlotDetector
             .First();
         var nameRunStart = best[0].Row;
         var nameRunEnd = best[^1].Row;
-        const int maxNameBandHeight = MaxNameBandHeight;
-        if (nameRunEnd - nameRunStart + 1 > maxNameBandHeight)
-            nameRunStart = nameRunEnd - maxNameBandHeight + 1;
+        if (nameRunEnd - nameRunStart + 1 > MaxNameBandHeight)
+            nameRunStart = nameRunEnd - MaxNameBandHeight + 1;
         return (nameRunStart, nameRunEnd);
     }
 
@@ -496,7 +493,7 @@ public static class PartySlotDetector
         var overTallPenalty = height > MaxNameBandHeight ? (height - MaxNameBandHeight) * 40 : 0;
         return hits * 8
                + Math.Min(width, NameMaxWidth) * 2
-               + Math.Min(group.Count, MaxNameBandHeight) * MinIconSkipPixels
+               + Math.Min(group.Count, MaxNameBandHeight) * 20
                - overTallPenalty;
     }
 
@@ -645,9 +642,9 @@ public static class PartySlotDetector
 
     private static BarColorKind ClassifyBarColor(byte r, byte g, byte b)
     {
-        if (r > 140 && r > g + MaxNameChroma && r > b + MaxNameChroma && g < 95)
+        if (r > 140 && r > g + 60 && r > b + 60 && g < 95)
             return BarColorKind.Red;
-        if (r > 160 && g > 70 && g < 175 && b < 75 && r > b + MinBarWidth)
+        if (r > 160 && g > 70 && g < 175 && b < 75 && r > b + 80)
             return BarColorKind.Orange;
         if (b > 100 && b > r + 30 && b >= g && r < 110)
             return BarColorKind.Blue;
