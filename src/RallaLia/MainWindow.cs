@@ -370,7 +370,7 @@ public sealed class MainWindow : Window
 
         _warehouse.StopScanning();
         _pageIndex = index;
-        _page.Content = index == 0 ? (Control)_partyPage : _warehouse;
+        _page.Content = index == 0 ? _partyPage : _warehouse;
         _navParty.Classes.Set("active", index == 0);
         _navWarehouse.Classes.Set("active", index == 1);
     }
@@ -852,7 +852,7 @@ public sealed class MainWindow : Window
             var stableNicks = _nickStabilizer.Update(result.Nicks, _settings.Ocr.StabilityFrames);
 
             // Normalizuj nicki do rosteru party CP — timery liczą się tylko dla członków CP.
-            IReadOnlyList<string> mapped = NickMatcher.NormalizeMany(stableNicks, _roster.Nicks);
+            var mapped = NickMatcher.NormalizeMany(stableNicks, _roster.Nicks);
             var stableRoster = mapped.Where(n => !string.IsNullOrWhiteSpace(n))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .Cast<string>()
@@ -872,7 +872,7 @@ public sealed class MainWindow : Window
                 }
             }
 
-            ReplaceBitmap(ref _lastAnnotated, Party.PartySlotDetector.Annotate(frame, result.Slots, stableNicks));
+            ReplaceBitmap(ref _lastAnnotated, PartySlotDetector.Annotate(frame, result.Slots, stableNicks));
             var oldPreview = _preview.Source as IDisposable;
             _preview.Source = UiImage.From(_lastAnnotated);
             oldPreview?.Dispose();
@@ -928,7 +928,7 @@ public sealed class MainWindow : Window
             _lastNicks = recognized;
             RefreshCpList();
 
-            var graceActive = _timeTracker.GetGraceStates(now).Count;
+            var graceActive = graceStates.Count;
             string cpStatus;
             if (_roster.Nicks.Count == 0)
             {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using RallaLia.Imaging;
+using RallaLia.Ocr;
 using RallaLia.Party;
 using SkiaSharp;
 
@@ -28,30 +29,26 @@ public static class PartyReader
 
             var nicks = new List<string?>();
             var raws = new List<string>();
-            var details = new List<RallaLia.Ocr.NickOcrResult>();
+            var details = new List<NickOcrResult>();
             for (var i = 0; i < crops.Count; i++)
             {
                 var crop = crops[i];
                 if (!string.IsNullOrWhiteSpace(debugCropDir))
                     ImageOps.SavePng(crop, Path.Combine(debugCropDir, $"slot_{i}.png"));
 
-                string? nick = null;
-                var raw = string.Empty;
-                RallaLia.Ocr.NickOcrResult ocr = new(null, string.Empty);
+                NickOcrResult ocr = new(null, string.Empty);
                 try
                 {
                     ocr = slots[i].CanReadName
-                        ? await RallaLia.Ocr.NickOcr.ReadNickDetailedAsync(crop)
-                        : new RallaLia.Ocr.NickOcrResult(null, string.Empty);
-                    nick = ocr.Nick;
-                    raw = ocr.RawText;
+                        ? await NickOcr.ReadNickDetailedAsync(crop)
+                        : new NickOcrResult(null, string.Empty);
                 }
                 catch (InvalidOperationException)
                 {
                 }
 
-                nicks.Add(nick);
-                raws.Add(raw);
+                nicks.Add(ocr.Nick);
+                raws.Add(ocr.RawText);
                 details.Add(ocr);
             }
 
@@ -73,7 +70,7 @@ public sealed record PartyReadResult(
     IReadOnlyList<string> RawTexts,
     IReadOnlyList<PartySlot> Slots)
 {
-    public IReadOnlyList<RallaLia.Ocr.NickOcrResult> OcrResults { get; init; } = [];
+    public IReadOnlyList<NickOcrResult> OcrResults { get; init; } = [];
 
     public IReadOnlyList<string> KnownNicks =>
         Nicks.Where(n => !string.IsNullOrWhiteSpace(n)).Cast<string>().ToList();

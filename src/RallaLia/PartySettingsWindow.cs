@@ -155,7 +155,7 @@ public sealed class PartySettingsWindow : Window
         }
 
         _interval.Value = Math.Clamp(appSettings.IntervalSeconds, _interval.Minimum, _interval.Maximum);
-        _presenceGrace.Value = Math.Clamp((decimal)appSettings.PresenceGraceSeconds, _presenceGrace.Minimum, _presenceGrace.Maximum);
+        _presenceGrace.Value = Math.Clamp(appSettings.PresenceGraceSeconds, _presenceGrace.Minimum, _presenceGrace.Maximum);
 
         LoadIntoUi(appSettings.Ocr);
 

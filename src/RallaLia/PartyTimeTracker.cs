@@ -219,7 +219,7 @@ public sealed class PartyTimeTracker
             (states ??= []).Add((nick, remaining));
         }
 
-        return states ?? (IReadOnlyList<(string Nick, TimeSpan Remaining)>)[];
+        return states ?? [];
     }
 
     public void EnsureRoster(IEnumerable<string> roster)

@@ -5,7 +5,6 @@ using RallaLia.Settings;
 using RallaLia.Ui;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using IOPath = System.IO.Path;
 
 namespace RallaLia.Warehouse;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using IOPath = System.IO.Path;
 
 namespace RallaLia.Warehouse;
 

@@ -16,7 +16,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Avalonia.Threading;
-using Media = Avalonia.Media;
 using System;
 using System.Threading.Tasks;
 using Rectangle = System.Drawing.Rectangle;
@@ -45,8 +44,8 @@ public sealed class WarehouseView : UserControl
     private readonly ListBox _items = new();
     private readonly TextBox _search = new() { PlaceholderText = "Filtruj zapisane przedmioty…" };
     private readonly ListBox _reviews = new();
-    private readonly Image _preview = new() { Stretch = Media.Stretch.Uniform };
-    private readonly TextBlock _status = new() { TextWrapping = Media.TextWrapping.Wrap, Classes = { "muted" } };
+    private readonly Image _preview = new() { Stretch = Stretch.Uniform };
+    private readonly TextBlock _status = new() { TextWrapping = TextWrapping.Wrap, Classes = { "muted" } };
     private readonly Dictionary<int, Bitmap?> _icons = new();
     private readonly DispatcherTimer _timer = new();
     private bool _running;
