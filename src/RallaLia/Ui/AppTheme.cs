@@ -32,7 +32,7 @@ public static class AppTheme
     public static readonly IBrush Foreground = new SolidColorBrush(Color.Parse("#ECEFF4"));
     public static readonly IBrush Muted = new SolidColorBrush(Color.Parse("#8A93A6"));
     public static readonly IBrush Accent = new SolidColorBrush(AccentColor);
-    public static readonly IBrush OnAccent = new SolidColorBrush(Color.Parse("#12151C"));
+    public static readonly IBrush OnAccent = new SolidColorBrush(BackgroundColor);
     public static readonly IBrush Success = new SolidColorBrush(Color.Parse("#2ECC71"));
     public static readonly IBrush Warning = new SolidColorBrush(Color.Parse("#E67E22"));
     public static readonly IBrush Danger = new SolidColorBrush(Color.Parse("#E74C3C"));

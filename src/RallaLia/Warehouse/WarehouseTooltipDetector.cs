@@ -67,8 +67,8 @@ public static class WarehouseTooltipDetector
                 {
                     int detectedLeft = best[i], detectedRight = best[i + 1];
                     if (detectedRight - detectedLeft < 48) continue;
-                    int metricLeft = (detectedLeft + detectedRight) / 2;
-                    if (!IsContent(metricLeft, top.Y + 2) || !IsContent(metricLeft, bottom.Y - 2)) continue;
+                    int centerX = (detectedLeft + detectedRight) / 2;
+                    if (!IsContent(centerX, top.Y + 2) || !IsContent(centerX, bottom.Y - 2)) continue;
                     int bordered = 0;
                     for (var x = detectedLeft + 1; x < detectedRight; x++) if (IsBorder(x, top.Y) && IsBorder(x, bottom.Y)) bordered++;
                     if (bordered < (detectedRight - detectedLeft - 1) * 0.75) continue;
