@@ -108,7 +108,7 @@ public sealed class WarehouseCatalogWindow : Window
             _items.Add(item);
             _search.Text = "";
             RefreshList();
-            LoadFields(item);
+            _list.SelectedItem = item;
             _name.Focus();
             _name.SelectAll();
         };
