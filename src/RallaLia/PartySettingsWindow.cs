@@ -207,9 +207,9 @@ public sealed class PartySettingsWindow : Window
         _appSettings.PresenceGraceSeconds = (int)(_presenceGrace.Value ?? 0m);
 
         var ocr = _appSettings.Ocr;
-        ocr.ScaleSmall = (int)(_scaleSmall.Value ?? 0);
-        ocr.ScaleNormal = (int)(_scaleNormal.Value ?? 0);
-        ocr.SmallCropHeight = (int)(_smallHeight.Value ?? 0);
+        ocr.ScaleSmall = (int)(_scaleSmall.Value ?? 5);
+        ocr.ScaleNormal = (int)(_scaleNormal.Value ?? 4);
+        ocr.SmallCropHeight = (int)(_smallHeight.Value ?? 18);
         ocr.Padding = (int)(_padding.Value ?? 0);
         ocr.MaxChroma = (int)(_maxChroma.Value ?? 0);
         ocr.StabilityFrames = (int)(_stabilityFrames.Value ?? 1);

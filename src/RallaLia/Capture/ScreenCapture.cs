@@ -233,6 +233,7 @@ public static class ScreenCapture
         }
         finally
         {
+            SelectObject(dc, previous);
             DeleteObject(hBitmap);
             DeleteDC(dc);
             ReleaseDC(IntPtr.Zero, screenDc);
