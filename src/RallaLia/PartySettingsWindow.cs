@@ -207,9 +207,10 @@ public sealed class PartySettingsWindow : Window
         _appSettings.PresenceGraceSeconds = (int)(_presenceGrace.Value ?? 0m);
 
         var ocr = _appSettings.Ocr;
-        ocr.ScaleSmall = (int)(_scaleSmall.Value ?? 5);
-        ocr.ScaleNormal = (int)(_scaleNormal.Value ?? 4);
-        ocr.SmallCropHeight = (int)(_smallHeight.Value ?? 18);
+        var defaults = new OcrSettings();
+        ocr.ScaleSmall = (int)(_scaleSmall.Value ?? defaults.ScaleSmall);
+        ocr.ScaleNormal = (int)(_scaleNormal.Value ?? defaults.ScaleNormal);
+        ocr.SmallCropHeight = (int)(_smallHeight.Value ?? defaults.SmallCropHeight);
         ocr.Padding = (int)(_padding.Value ?? 0);
         ocr.MaxChroma = (int)(_maxChroma.Value ?? 0);
         ocr.StabilityFrames = (int)(_stabilityFrames.Value ?? 1);
